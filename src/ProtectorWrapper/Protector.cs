@@ -136,6 +136,23 @@ namespace ProtectorWrapper
             return -1;
         }
 
+        private unsafe ProtectorFilter GetFilter(uint id)
+        {
+            char* path;
+            uint flags;
+            char** whitelist;
+            uint count;
+            if (Module1.BP_GetFilter(id, &path, &flags, &whitelist, &count) == 0)
+                throw new Exception(String.Format("Failed to get filter {0}", id));
+
+            ProtectorFilter filter = new ProtectorFilter();
+            filter.Path = new string(path);
+            filter.Flags = (FilterFlags)flags;
+            for (uint i = 0; i < count; i++)
+                filter.Whitelist.Add(new string(whitelist[i]));
+            return filter;
+        }
+
         /// <summary>
         /// Gets a list of directory -> whitelist filters set on the back end. 
         /// </summary>
