@@ -44,6 +44,13 @@ namespace ProtectorWrapper
         private GetLogCallbackDelegate delegateCallbackLogging;
         private GCHandle gchCallbackLogging;
 
+        private unsafe Protector()
+        {
+            delegateCallbackLogging = new GetLogCallbackDelegate(Logger);
+            gchCallbackLogging = GCHandle.Alloc(delegateCallbackLogging);
+            Module1.BP_SetLogProc(Marshal.GetFunctionPointerForDelegate(delegateCallbackLogging).ToInt64());
+        }
+
         private unsafe void Cleanup()
         {
             Module1.BP_SetLogProc(0L);

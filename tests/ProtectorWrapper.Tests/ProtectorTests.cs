@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Common;
 using ProtectorWrapper;
 using Xunit;
 
@@ -107,6 +109,28 @@ namespace ProtectorWrapper.Tests
 
             Assert.True(protector.DeleteAllFilters());
             Assert.Empty(protector.Filters);
+        }
+
+        // Dispose unregisters the log callback for the rest of the process: no other test listens to Log.
+        [Fact]
+        public void LogHearsTheBackEndUntilDisposed()
+        {
+            List<(LogLevel, string)> heard = new List<(LogLevel, string)>();
+            Protector.LogEvent handler = (lvl, msg) => heard.Add((lvl, msg));
+            protector.Log += handler;
+            try
+            {
+                protector.Install();
+                protector.Install();
+                protector.Dispose();
+                protector.Uninstall();
+            }
+            finally
+            {
+                protector.Log -= handler;
+            }
+
+            Assert.Equal(new[] { (LogLevel.Info, "Installed"), (LogLevel.Error, "Cannot install: already installed") }, heard);
         }
     }
 }
