@@ -122,14 +122,11 @@ int BP_StopService(void)
 
 int BP_AddFilter(const char16_t *path, unsigned int flags, const char16_t *const *whitelist, unsigned int count)
 {
-    Filter *grown = realloc(filters, (numFilters + 1) * sizeof *filters);
-    if (!grown)
-        return 0;
-    filters = grown;
+    filters = realloc(filters, (numFilters + 1) * sizeof *filters);
     Filter *f = &filters[numFilters++];
     f->path = copy(path);
     f->flags = flags;
-    f->whitelist = malloc((count ? count : 1) * sizeof *f->whitelist);
+    f->whitelist = malloc(count * sizeof *f->whitelist);
     f->count = count;
     for (unsigned int i = 0; i < count; i++)
         f->whitelist[i] = copy(whitelist[i]);

@@ -6,7 +6,7 @@ namespace ProtectorWrapper.Tests
 {
     public class ProtectorFilterTests
     {
-        private static ProtectorFilter Filter(string path, FilterFlags flags, params string[] whitelist)
+        internal static ProtectorFilter Filter(string path, FilterFlags flags, params string[] whitelist)
         {
             ProtectorFilter filter = new ProtectorFilter();
             filter.Path = path;

@@ -30,18 +30,6 @@ namespace ProtectorWrapper.Tests
             Assert.Equal(1, BP_AddFilter(path, (uint)flags, whitelist, (uint)whitelist.Length));
         }
 
-        private static ProtectorFilter Filter(string path)
-        {
-            ProtectorFilter filter = new ProtectorFilter();
-            filter.Path = path;
-            return filter;
-        }
-
-        private string[] Paths()
-        {
-            return protector.Filters.Select(f => f.Path).ToArray();
-        }
-
         [Fact]
         public void InstallAndUninstall()
         {
@@ -85,8 +73,8 @@ namespace ProtectorWrapper.Tests
             Add(@"C:\Data", 0);
             Add(@"\device\mup\srv\share", 0);
 
-            Assert.Equal(1, protector.GetFilterId(Filter(@"\\SRV\share")));
-            Assert.Equal(Protector.FilterNotFound, protector.GetFilterId(Filter(@"C:\Other")));
+            Assert.Equal(1, protector.GetFilterId(ProtectorFilterTests.Filter(@"\\SRV\share", 0)));
+            Assert.Equal(Protector.FilterNotFound, protector.GetFilterId(ProtectorFilterTests.Filter(@"C:\Other", 0)));
         }
 
         [Fact]
@@ -97,7 +85,7 @@ namespace ProtectorWrapper.Tests
             Add(@"C:\C", 0);
 
             Assert.True(protector.DeleteFilter(1));
-            Assert.Equal(new[] { @"C:\A", @"C:\C" }, Paths());
+            Assert.Equal(new[] { @"C:\A", @"C:\C" }, protector.Filters.Select(f => f.Path));
             Assert.False(protector.DeleteFilter(2));
         }
 
