@@ -43,12 +43,18 @@ static void report(BP_LOG_LEVEL lvl, const char *text, const char16_t *path)
     logProc(lvl, msg);
 }
 
+/* Reports a refused call at the error level; answers 0, the refusal. */
+static int fail(const char *text)
+{
+    report(BP_LOG_ERROR, text, NULL);
+    return 0;
+}
+
 static int refuse(const char *what, unsigned int id)
 {
     char text[96];
     snprintf(text, sizeof text, "Cannot %s filter %u: out of range", what, id);
-    report(BP_LOG_ERROR, text, NULL);
-    return 0;
+    return fail(text);
 }
 
 static char16_t *copy(const char16_t *str)
@@ -74,10 +80,7 @@ int BP_IsServiceStarted(void)
 int BP_Install(void)
 {
     if (installed)
-    {
-        report(BP_LOG_ERROR, "Cannot install: already installed", NULL);
-        return 0;
-    }
+        return fail("Cannot install: already installed");
     installed = 1;
     report(BP_LOG_INFO, "Installed", NULL);
     return 1;
@@ -86,10 +89,7 @@ int BP_Install(void)
 int BP_Uninstall(void)
 {
     if (!installed)
-    {
-        report(BP_LOG_ERROR, "Cannot uninstall: not installed", NULL);
-        return 0;
-    }
+        return fail("Cannot uninstall: not installed");
     installed = 0;
     started = 0;
     report(BP_LOG_INFO, "Uninstalled", NULL);
@@ -99,10 +99,7 @@ int BP_Uninstall(void)
 int BP_StartService(void)
 {
     if (!installed || started)
-    {
-        report(BP_LOG_ERROR, installed ? "Cannot start: already started" : "Cannot start: not installed", NULL);
-        return 0;
-    }
+        return fail(installed ? "Cannot start: already started" : "Cannot start: not installed");
     started = 1;
     report(BP_LOG_INFO, "Service started", NULL);
     return 1;
@@ -111,10 +108,7 @@ int BP_StartService(void)
 int BP_StopService(void)
 {
     if (!started)
-    {
-        report(BP_LOG_ERROR, "Cannot stop: not started", NULL);
-        return 0;
-    }
+        return fail("Cannot stop: not started");
     started = 0;
     report(BP_LOG_INFO, "Service stopped", NULL);
     return 1;
