@@ -48,12 +48,12 @@ namespace ProtectorWrapper
         {
             delegateCallbackLogging = new GetLogCallbackDelegate(Logger);
             gchCallbackLogging = GCHandle.Alloc(delegateCallbackLogging);
-            Module1.BP_SetLogProc(Marshal.GetFunctionPointerForDelegate(delegateCallbackLogging).ToInt64());
+            NativeMethods.BP_SetLogProc(Marshal.GetFunctionPointerForDelegate(delegateCallbackLogging).ToInt64());
         }
 
         private unsafe void Cleanup()
         {
-            Module1.BP_SetLogProc(0L);
+            NativeMethods.BP_SetLogProc(0L);
             if (gchCallbackLogging.IsAllocated)
                 gchCallbackLogging.Free();
         }
@@ -63,7 +63,7 @@ namespace ProtectorWrapper
         /// </summary>
         public bool Installed
         {
-            get { return Module1.BP_IsInstalled() == 1 ? true : false; }
+            get { return NativeMethods.BP_IsInstalled() == 1 ? true : false; }
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace ProtectorWrapper
         /// </summary>
         public bool Started
         {
-            get { return Module1.BP_IsServiceStarted() == 1 ? true : false; }
+            get { return NativeMethods.BP_IsServiceStarted() == 1 ? true : false; }
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace ProtectorWrapper
         /// <returns>True on success.</returns>
         public bool Install()
         {
-            return Module1.BP_Install() == 1 ? true : false;
+            return NativeMethods.BP_Install() == 1 ? true : false;
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace ProtectorWrapper
         /// <returns>True on success.</returns>
         public bool Uninstall()
         {
-            return Module1.BP_Uninstall() == 1 ? true : false;
+            return NativeMethods.BP_Uninstall() == 1 ? true : false;
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace ProtectorWrapper
         /// <returns>True on success.</returns>
         public bool Start()
         {
-            return Module1.BP_StartService() == 1 ? true : false;
+            return NativeMethods.BP_StartService() == 1 ? true : false;
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace ProtectorWrapper
         /// <returns>True on success.</returns>
         public bool Stop()
         {
-            return Module1.BP_StopService() == 1 ? true : false;
+            return NativeMethods.BP_StopService() == 1 ? true : false;
         }
 
         /// <summary>
@@ -117,15 +117,15 @@ namespace ProtectorWrapper
         /// <returns>True on success.</returns>
         public bool DeleteFilter(uint id)
         {
-            return Module1.BP_DeleteFilter(id) == 1 ? true : false;
+            return NativeMethods.BP_DeleteFilter(id) == 1 ? true : false;
         }
 
         public bool DeleteAllFilters()
         {
-            uint count = Module1.BP_GetNumFilters();
+            uint count = NativeMethods.BP_GetNumFilters();
             for (uint i = 0; i < count; i++)
             {
-                if (Module1.BP_DeleteFilter(0) == 0)
+                if (NativeMethods.BP_DeleteFilter(0) == 0)
                     throw new Exception(String.Format("Failed to delete filter {0}", i));
             }
             return true;
@@ -149,7 +149,7 @@ namespace ProtectorWrapper
             uint flags;
             char** whitelist;
             uint count;
-            if (Module1.BP_GetFilter(id, &path, &flags, &whitelist, &count) == 0)
+            if (NativeMethods.BP_GetFilter(id, &path, &flags, &whitelist, &count) == 0)
                 throw new Exception(String.Format("Failed to get filter {0}", id));
 
             ProtectorFilter filter = new ProtectorFilter();
@@ -167,7 +167,7 @@ namespace ProtectorWrapper
         {
             get
             {
-                uint count = Module1.BP_GetNumFilters();
+                uint count = NativeMethods.BP_GetNumFilters();
                 List<ProtectorFilter> list = new List<ProtectorFilter>((int)count);
                 for (uint i = 0; i < count; i++)
                 {

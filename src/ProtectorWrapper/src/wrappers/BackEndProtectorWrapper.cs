@@ -65,7 +65,7 @@ namespace msclr.interop
 
         private unsafe void Release()
         {
-            Module1.aby((void*)_ptr);
+            NativeMethods.Free((void*)_ptr);
         }
 
         [HandleProcessCorruptedStateExceptions]
@@ -73,7 +73,7 @@ namespace msclr.interop
         {
             if (disposing)
             {
-                Module1.aby((void*)_ptr);
+                NativeMethods.Free((void*)_ptr);
             }
             else
             {
@@ -130,12 +130,12 @@ namespace std
 
         public static unsafe void CopyExceptionPtr(exception_ptr* _from, exception_ptr* _to)
         {
-            Module1.__ExceptionPtrCopy((void*)_from, (void*)_to);
+            NativeMethods.__ExceptionPtrCopy((void*)_from, (void*)_to);
         }
 
         public static unsafe void DestroyExceptionPtr(exception_ptr* ptr)
         {
-            Module1.__ExceptionPtrDestroy((void*)ptr);
+            NativeMethods.__ExceptionPtrDestroy((void*)ptr);
         }
     }
 }

@@ -14,7 +14,7 @@ internal enum BP_LOG_LEVEL
 /// <summary>
 /// The module's native entry points: the back end file system protector (BackEndProtector) and the C++ runtime.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
     [DllImport("BackEndProtector")]
     public static extern int BP_IsInstalled();
@@ -52,7 +52,7 @@ internal static unsafe class Module1
     [DllImport("BackEndProtector")]
     public static extern void BP_SetLogProc(long proc);
 
-    public static void aby(void* ptr)
+    public static void Free(void* ptr)
     {
         Marshal.FreeHGlobal((System.IntPtr)ptr);
     }
