@@ -30,17 +30,17 @@ namespace msclr.interop
 
         private void CleanUp()
         {
-            LinkedList<object>.Enumerator l = _clean_up_list.GetEnumerator();
-            if (l.MoveNext())
+            LinkedList<object>.Enumerator enumerator = _clean_up_list.GetEnumerator();
+            if (enumerator.MoveNext())
             {
                 do
                 {
-                    IDisposable e = l.Current as IDisposable;
-                    if (e != null)
+                    IDisposable disposable = enumerator.Current as IDisposable;
+                    if (disposable != null)
                     {
-                        e.Dispose();
+                        disposable.Dispose();
                     }
-                } while (l.MoveNext());
+                } while (enumerator.MoveNext());
             }
         }
 
@@ -65,7 +65,7 @@ namespace msclr.interop
 
         private unsafe void Release()
         {
-            NativeMethods.Free((void*)_ptr);
+            NativeMethods.Free(_ptr);
         }
 
         [HandleProcessCorruptedStateExceptions]
@@ -73,7 +73,7 @@ namespace msclr.interop
         {
             if (disposing)
             {
-                NativeMethods.Free((void*)_ptr);
+                NativeMethods.Free(_ptr);
             }
             else
             {
@@ -94,8 +94,7 @@ namespace msclr.interop
 
         public unsafe UnicodeStringMarshaler(char** _to_object, string _from_object)
         {
-            IntPtr l = Marshal.StringToHGlobalUni(_from_object);
-            _ip = l;
+            _ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)_ip.ToPointer();
         }
 
@@ -130,12 +129,12 @@ namespace std
 
         public static unsafe void CopyExceptionPtr(exception_ptr* _from, exception_ptr* _to)
         {
-            NativeMethods.__ExceptionPtrCopy((void*)_from, (void*)_to);
+            NativeMethods.__ExceptionPtrCopy(_from, _to);
         }
 
         public static unsafe void DestroyExceptionPtr(exception_ptr* ptr)
         {
-            NativeMethods.__ExceptionPtrDestroy((void*)ptr);
+            NativeMethods.__ExceptionPtrDestroy(ptr);
         }
     }
 }
@@ -194,17 +193,17 @@ namespace CrtImplementationDetails
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
-                IEnumerator l = GetEnumerator();
+                IEnumerator handlers = GetEnumerator();
                 try
                 {
-                    while (l.MoveNext())
+                    while (handlers.MoveNext())
                     {
-                        ((EventHandler)l.Current)(source, arguments);
+                        ((EventHandler)handlers.Current)(source, arguments);
                     }
                 }
                 finally
                 {
-                    IDisposable disposable = l as IDisposable;
+                    IDisposable disposable = handlers as IDisposable;
                     if (disposable != null)
                     {
                         disposable.Dispose();
