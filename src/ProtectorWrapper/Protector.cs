@@ -27,10 +27,9 @@ namespace ProtectorWrapper
             }
         }
 
-        protected virtual void raise_Log(LogLevel value0, string value1)
+        protected virtual void raise_Log(LogLevel lvl, string msg)
         {
-            var log = _log;
-            log?.Invoke(value0, value1);
+            _log?.Invoke(lvl, msg);
         }
 
         public static int FilterNotFound = -1;
@@ -51,7 +50,7 @@ namespace ProtectorWrapper
             NativeMethods.BP_SetLogProc(Marshal.GetFunctionPointerForDelegate(delegateCallbackLogging).ToInt64());
         }
 
-        private unsafe void Cleanup()
+        private void Cleanup()
         {
             NativeMethods.BP_SetLogProc(0L);
             if (gchCallbackLogging.IsAllocated)
@@ -179,8 +178,7 @@ namespace ProtectorWrapper
 
         private unsafe void Logger(BP_LOG_LEVEL lvl, char* msg)
         {
-            string str = new string(msg);
-            raise_Log((LogLevel)lvl, str);
+            raise_Log((LogLevel)lvl, new string(msg));
         }
 
         private void OnLog(LogLevel lvl, string msg)

@@ -31,8 +31,7 @@ namespace ProtectorWrapper
             {
                 if (_path.ToLower().StartsWith(mupPrefix))
                 {
-                    string str = _path;
-                    return @"\" + str.Substring(mupPrefix.Length);
+                    return @"\" + _path.Substring(mupPrefix.Length);
                 }
                 return _path;
             }
