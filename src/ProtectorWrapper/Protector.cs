@@ -139,7 +139,7 @@ namespace ProtectorWrapper
                     return i;
                 i++;
             }
-            return -1;
+            return FilterNotFound;
         }
 
         private unsafe ProtectorFilter GetFilter(uint id)
